@@ -1,4 +1,3 @@
-using Alchemy.Inspector;
 using UnityEngine;
 
 namespace Code.OfficeGame.BattleMode.Actions

@@ -1,5 +1,4 @@
 using System.Linq;
-using Alchemy.Inspector;
 using Code.Game.Gameplay.Player;
 using Code.OfficeGame.BattleMode.Actions.Deciders;
 using UnityEngine;

@@ -1,4 +1,3 @@
-using Alchemy.Inspector;
 using Code.Infrastructure.Utils;
 using UnityEngine;
 using Code.OfficeGame.BattleMode.Actions.Deciders;

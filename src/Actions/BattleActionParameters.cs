@@ -1,4 +1,3 @@
-using Alchemy.Inspector;
 using Code.Infrastructure.Generators;
 using UnityEngine;
 

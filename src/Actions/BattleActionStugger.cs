@@ -2,7 +2,6 @@ using Code.Game.Entities;
 using Code.Infrastructure.Utils;
 using Code.OfficeGame.BattleMode.Actions.Deciders;
 using System.Linq;
-using Alchemy.Inspector;
 using UnityEngine;
 
 namespace Code.OfficeGame.BattleMode.Actions

@@ -1,4 +1,3 @@
-using Alchemy.Inspector;
 using Code.Infrastructure.Utils;
 using Code.OfficeGame.BattleMode.Actions.Deciders;
 using UnityEngine;

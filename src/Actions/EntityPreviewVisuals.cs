@@ -1,4 +1,3 @@
-using Alchemy.Inspector;
 using Code.OfficeGame.BattleMode.Actions;
 using System.Collections.Generic;
 using UnityEngine;

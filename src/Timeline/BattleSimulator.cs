@@ -211,7 +211,7 @@ namespace Code.OfficeGame.BattleMode.Timeline
                 {
                     for (int k = 0; k < _entities.Length; k++)
                     {
-                        _entities[k].EntityPreviewVisuals?.BakeGhostAtStage(0, startFrame, greyInGame: false);
+                        _entities[k].EntityPreviewVisuals?.BakeGhostAtStage(0, startFrame, isCompletingActor: false);
                     }
                 }
                 int currentStage = 0;

@@ -32,6 +32,7 @@ namespace Code.Example
         public BattleModeBootstrap Bootstrap { get; }
         public BattleTimelinePanel TimelinePanel { get; }
         public BattleActionDecisionPanel DecisionPanel { get; }
+        public HealthPanelsHolder HealthPanels { get; }
         public RectTransform EventStripes { get; }
         public RectTransform CommitLine { get; }
         public ParticleSystem HitParticles { get; }
@@ -80,13 +81,13 @@ namespace Code.Example
             SetField(DecisionPanel, "buttonsContainer", _menuButtons);
 
             var healthGo = CreateUi("HealthPanels", canvas.transform);
-            var healthPanels = healthGo.AddComponent<HealthPanelsHolder>();
+            HealthPanels = healthGo.AddComponent<HealthPanelsHolder>();
             _healthTexts = new TMP_Text[]
             {
                 CreateUi("PlayerHealth", healthGo.transform).AddComponent<TextMeshProUGUI>(),
                 CreateUi("EnemyHealth", healthGo.transform).AddComponent<TextMeshProUGUI>()
             };
-            SetField(healthPanels, "healthTexts", _healthTexts);
+            SetField(HealthPanels, "healthTexts", _healthTexts);
 
             var markerConfig = ScriptableObject.CreateInstance<PlayerDecisionMarkerConfig>();
             markerConfig.PlayerDecisionMarkerPrefab = new GameObject("PlayerDecisionMarker").AddComponent<PlayerDecisionMarker>();
@@ -103,7 +104,7 @@ namespace Code.Example
             SetField(Bootstrap, "entities", new List<EntityProperties> { Player, Enemy });
             SetField(Bootstrap, "timelinePanel", TimelinePanel);
             SetField(Bootstrap, "decisionPanel", DecisionPanel);
-            SetField(Bootstrap, "healthPanelsHolder", healthPanels);
+            SetField(Bootstrap, "healthPanelsHolder", HealthPanels);
             SetField(Bootstrap, "playerDecisionMarkerConfig", markerConfig);
             SetField(Bootstrap, "battleActionParameters", new[] { stuggerParameters });
             SetField(Bootstrap, "hitParticles", new[] { HitParticles });

@@ -8,7 +8,8 @@ namespace Code.OfficeGame.BattleMode.Actions.Deciders
     /// <summary>
     /// Picks a point on the floor under the pointer, at the entity's height. Each call waits frame
     /// by frame: the right button cancels, a new point under the pointer is returned as Deciding
-    /// with the marker shown there, and the left button decides the point.
+    /// with the marker shown there, and the left button decides the point. Waiting ends with the
+    /// entity: its destruction cancels the decision.
     /// </summary>
     public class PositionBattleActionDecider : BattleActionDecider
     {
@@ -38,7 +39,7 @@ namespace Code.OfficeGame.BattleMode.Actions.Deciders
 
             while (true)
             {
-                await UniTask.Yield(PlayerLoopTiming.Update);
+                await UniTask.Yield(PlayerLoopTiming.Update, _entity.destroyCancellationToken);
 
                 if (Input.GetMouseButtonDown(1))
                     return new PositionBattleActionDeciderResult { ResultCode = BattleActionDecisionResultCode.CancelDecision };

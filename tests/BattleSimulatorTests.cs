@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Code.Example;
 using Code.Game.OfficeGame.Entities;
-using Code.Infrastructure.Utils;
 using Code.OfficeGame.BattleMode;
 using Code.OfficeGame.BattleMode.Actions;
 using Code.OfficeGame.BattleMode.Timeline;
@@ -22,7 +20,7 @@ namespace Code.Tests
             public readonly BattleSimulator Simulator;
             public readonly BattleTimelineTrack Track = new();
 
-            public Bake(params BattleAction[] extraActions)
+            public Bake(params BattleAction[] callersActions)
             {
                 World.Reset();
                 Player = ExampleScene.CreateEntity("Player", Vector3.zero, Quaternion.identity, EntityTeam.Good);
@@ -30,17 +28,7 @@ namespace Code.Tests
                 // The first frame runs Start, which hands each movement controller to its motor.
                 PlayerLoop.Step(1f / 60f);
 
-                var stugger = ScriptableObject.CreateInstance<BattleActionParameters>();
-                stugger.ActionType = BattleActionType.Stugger;
-                stugger.AnimationClip = new AnimationClip { name = "Stugger" };
-                stugger.TotalFrames = 30;
-                stugger.TransitionFrames = 10;
-                Actions = new BattleAction[]
-                {
-                    new BattleActionNone(), new BattleActionMove(), new BattleActionWait(),
-                    new BattleActionStugger(new MultipleConfig<BattleActionParameters>(new[] { stugger }))
-                }.ToDictionary(a => a.ActionType);
-                foreach (var action in extraActions) Actions[action.ActionType] = action;
+                Actions = World.Actions(callersActions);
                 Simulator = new BattleSimulator(Actions);
                 foreach (var action in Actions.Values) action.SetSimulationContext(Simulator);
                 Simulator.BindEntities(new[] { Player, Enemy });

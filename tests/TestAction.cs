@@ -11,7 +11,6 @@ using Code.OfficeGame.BattleMode.Actions.AI;
 using Code.OfficeGame.BattleMode.Actions.Deciders;
 using Code.OfficeGame.BattleMode.HitBoxes;
 using Code.OfficeGame.BattleMode.Timeline;
-using Code.Infrastructure.Utils;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
 
@@ -76,16 +75,7 @@ namespace Code.Tests
         public static BattleTimeline StartTimeline(ExampleScene scene, IEnumerable<EntityProperties> entities, BattleAction action)
         {
             UnityEngine.Object.Destroy(scene.Bootstrap.gameObject);
-            var stugger = ScriptableObject.CreateInstance<BattleActionParameters>();
-            stugger.ActionType = BattleActionType.Stugger;
-            stugger.AnimationClip = new AnimationClip { name = "Stugger" };
-            stugger.TotalFrames = 30;
-            BattleAction[] actions =
-            {
-                new BattleActionNone(), new BattleActionMove(), action,
-                new BattleActionStugger(new MultipleConfig<BattleActionParameters>(new[] { stugger }))
-            };
-            var timeline = new BattleTimeline(scene.TimelinePanel, actions, new BattleActionDecider[] { new AsIsBattleActionDecider() },
+            var timeline = new BattleTimeline(scene.TimelinePanel, World.Actions(action).Values, new BattleActionDecider[] { new AsIsBattleActionDecider() },
                 new EnemyDecider[] { new WaitEnemyDecider() }, scene.DecisionPanel, scene.HealthPanels,
                 new CameraStateMachine(new CameraBattleModeState()),
                 new ParticleService(new Dictionary<ParticlePartition, ParticleSystem[]> { [ParticlePartition.HitParticles] = new[] { scene.HitParticles } }));

@@ -1,4 +1,8 @@
+using System.Collections.Generic;
+using System.Linq;
 using Code.Example;
+using Code.Infrastructure.Utils;
+using Code.OfficeGame.BattleMode.Actions;
 using UnityEngine;
 using Xunit;
 
@@ -30,6 +34,25 @@ namespace Code.Tests
             var scene = new ExampleScene();
             scene.Step(ExampleScene.FramesPerSecond);
             return scene;
+        }
+
+        /// <summary>
+        /// The four real actions, as the start makes them, with a caller's actions in their place.
+        /// </summary>
+        public static Dictionary<BattleActionType, BattleAction> Actions(params BattleAction[] callersActions)
+        {
+            var stugger = ScriptableObject.CreateInstance<BattleActionParameters>();
+            stugger.ActionType = BattleActionType.Stugger;
+            stugger.AnimationClip = new AnimationClip { name = "Stugger" };
+            stugger.TotalFrames = 30;
+            stugger.TransitionFrames = 10;
+            var actions = new BattleAction[]
+            {
+                new BattleActionNone(), new BattleActionMove(), new BattleActionWait(),
+                new BattleActionStugger(new MultipleConfig<BattleActionParameters>(new[] { stugger }))
+            }.ToDictionary(a => a.ActionType);
+            foreach (var action in callersActions) actions[action.ActionType] = action;
+            return actions;
         }
     }
 }

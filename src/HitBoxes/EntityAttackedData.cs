@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Code.OfficeGame.BattleMode.Actions;
+using Code.OfficeGame.BattleMode.Timeline;
 using UnityEngine;
 
 namespace Code.OfficeGame.BattleMode.HitBoxes
@@ -34,7 +35,7 @@ namespace Code.OfficeGame.BattleMode.HitBoxes
     /// </summary>
     public static class HitboxDrawer
     {
-        private static readonly List<(Matrix4x4 Matrix, Color Color)> Boxes = new();
+        private static readonly List<FrameHitboxVisual> Boxes = new();
 
         public static void Clear()
         {
@@ -43,7 +44,7 @@ namespace Code.OfficeGame.BattleMode.HitBoxes
 
         public static void DrawMatrix(Matrix4x4 matrix, Color color)
         {
-            Boxes.Add((matrix, color));
+            Boxes.Add(new FrameHitboxVisual { Matrix = matrix, Color = color });
         }
     }
 }

@@ -86,6 +86,18 @@ namespace Code.Tests
         }
 
         [Fact]
+        public void BakesBesideAnEntityWithoutAnAnimator()
+        {
+            var bake = new Bake();
+            bake.Enemy.animator = null;
+            bake.Wait(0);
+
+            bake.Simulator.BakeFrom(bake.Track, 0, recordGhosts: false);
+
+            Assert.Equal(120, bake.Track.FindActionEndFrameForSlot(0, 0));
+        }
+
+        [Fact]
         public void MoveWithinStoppingDistanceTurnsInPlace()
         {
             var bake = new Bake();

@@ -281,6 +281,10 @@ namespace Code.OfficeGame.BattleMode.Timeline
             {
                 EntityProperties entityProperties2 = _entities[j];
                 UpdateAnimatorLocomotionParams(entityProperties2);
+                if (entityProperties2.animator == null)
+                {
+                    continue;
+                }
                 // Animators are stepped by hand at the fixed delta so baked poses do not depend on
                 // the frame rate.
                 entityProperties2.animator.Update(0.0166666675f);
@@ -354,8 +358,8 @@ namespace Code.OfficeGame.BattleMode.Timeline
             {
                 Vector3 velocity = entity.KinematicCharacterMotor.Velocity;
                 Transform transform = entity.KinematicCharacterMotor.Transform;
-                entity.animator.SetFloat(VelocityForwardHash, Vector3.Project(velocity, transform.forward).magnitude);
-                entity.animator.SetFloat(VelocityRightHash, Vector3.Project(velocity, transform.right).magnitude);
+                entity.animator.SetFloat(VelocityForwardHash, Vector3.Dot(velocity, transform.forward));
+                entity.animator.SetFloat(VelocityRightHash, Vector3.Dot(velocity, transform.right));
             }
         }
 

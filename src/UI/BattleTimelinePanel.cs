@@ -255,6 +255,10 @@ namespace Code.OfficeGame.BattleMode.UI
         public override async UniTask Open(System.Threading.CancellationToken cts = default(System.Threading.CancellationToken))
         {
             base.gameObject.SetActive(true);
+            if (_motionHandle.IsActive())
+            {
+                _motionHandle.Cancel();
+            }
             // Starts one panel height below its resting position and slides up to anchored Y 0, on
             // unscaled time so a paused game still animates.
             float startY = 0f - ((RectTransform)base.transform).rect.height;
@@ -265,6 +269,10 @@ namespace Code.OfficeGame.BattleMode.UI
         public override async UniTask Close(System.Threading.CancellationToken cts = default(System.Threading.CancellationToken))
         {
             // Slides the panel up by its own height, then hides it once the motion ends.
+            if (_motionHandle.IsActive())
+            {
+                _motionHandle.Cancel();
+            }
             float targetY = ((RectTransform)base.transform).rect.height;
             _motionHandle = LMotion.Create(0f, targetY, duration).WithEase(Ease.InBack).WithScheduler(MotionScheduler.UpdateIgnoreTimeScale).BindToAnchoredPositionY((RectTransform)base.transform);
             await ((MotionHandle)_motionHandle).ToUniTask(cts);

@@ -38,7 +38,7 @@ namespace Code.OfficeGame.BattleMode.Timeline
 
         private EntityActionSlotSnapshot[] _workingSlots;
 
-        public float TickDelta => 0.0166666675f;
+        public float TickDelta => FixedTickDelta;
 
         public int CurrentSimFrame { get; private set; }
 
@@ -79,19 +79,19 @@ namespace Code.OfficeGame.BattleMode.Timeline
             {
                 return System.Array.Empty<Transform>();
             }
-            HashSet<Transform> hashSet = new HashSet<Transform>();
-            List<Transform> list = new List<Transform>(64);
+            HashSet<Transform> seen = new HashSet<Transform>();
+            List<Transform> bones = new List<Transform>(64);
             // Collects the animator's whole hierarchy, inactive transforms included. The set keeps
             // the first-seen order while dropping repeats.
-            Transform[] componentsInChildren = properties.animator.transform.GetComponentsInChildren<Transform>(includeInactive: true);
-            for (int i = 0; i < componentsInChildren.Length; i++)
+            Transform[] hierarchy = properties.animator.transform.GetComponentsInChildren<Transform>(includeInactive: true);
+            for (int i = 0; i < hierarchy.Length; i++)
             {
-                if (hashSet.Add(componentsInChildren[i]))
+                if (seen.Add(hierarchy[i]))
                 {
-                    list.Add(componentsInChildren[i]);
+                    bones.Add(hierarchy[i]);
                 }
             }
-            return list.ToArray();
+            return bones.ToArray();
         }
 
         public int GetSlotIndex(EntityId entityId)
@@ -105,16 +105,16 @@ namespace Code.OfficeGame.BattleMode.Timeline
         /// </summary>
         public void SubmitAttack(EntityId attackerId, EntityId defenderId, HitBoxPartType hitPart, Vector3 hitWorldPosition, EntityAttackedData attackedData)
         {
-            int slotIndex = GetSlotIndex(attackerId);
-            int slotIndex2 = GetSlotIndex(defenderId);
-            if (slotIndex >= 0 && slotIndex2 >= 0)
+            int attackerSlot = GetSlotIndex(attackerId);
+            int defenderSlot = GetSlotIndex(defenderId);
+            if (attackerSlot >= 0 && defenderSlot >= 0)
             {
                 attackedData.AttackerId = attackerId;
                 attackedData.DefenderId = defenderId;
                 attackedData.HitBoxPartType = hitPart;
                 attackedData.HitWorldPosition = hitWorldPosition;
-                attackedData.Attacker = _entities[slotIndex];
-                attackedData.Defender = _entities[slotIndex2];
+                attackedData.Attacker = _entities[attackerSlot];
+                attackedData.Defender = _entities[defenderSlot];
                 for (int i = 0; i < _pendingAttacks.Count; i++)
                 {
                     if (_pendingAttacks[i].Equals(attackedData))
@@ -128,14 +128,14 @@ namespace Code.OfficeGame.BattleMode.Timeline
 
         public void RecordHitboxVisual(BoxCollider box, Color color)
         {
-            if (!(box == null))
+            if (box != null)
             {
                 Transform transform = box.transform;
                 Vector3 pos = transform.TransformPoint(box.center);
-                Vector3 s = Vector3.Scale(box.size, transform.lossyScale);
+                Vector3 scale = Vector3.Scale(box.size, transform.lossyScale);
                 _frameHitboxes.Add(new FrameHitboxVisual
                 {
-                    Matrix = Matrix4x4.TRS(pos, transform.rotation, s),
+                    Matrix = Matrix4x4.TRS(pos, transform.rotation, scale),
                     Color = color
                 });
             }
@@ -143,10 +143,10 @@ namespace Code.OfficeGame.BattleMode.Timeline
 
         public BattleFrameSnapshot CaptureCurrentFrame(int frame, int interruptionStage, EntityActionSlotSnapshot[] slots, ulong readySlotsMask, TimelineEvent[] events, FrameHitboxVisual[] hitboxVisuals)
         {
-            EntityFrameSnapshot[] array = new EntityFrameSnapshot[_entities.Length];
+            EntityFrameSnapshot[] entities = new EntityFrameSnapshot[_entities.Length];
             for (int i = 0; i < _entities.Length; i++)
             {
-                array[i] = new EntityFrameSnapshot
+                entities[i] = new EntityFrameSnapshot
                 {
                     EntityId = _entities[i].GetEntityId(),
                     PhysicsAndVisuals = EntitySnapshot.GetSnapshot(_entities[i], _entityBones[i]),
@@ -157,7 +157,7 @@ namespace Code.OfficeGame.BattleMode.Timeline
             {
                 Frame = frame,
                 InterruptionStage = interruptionStage,
-                Entities = array,
+                Entities = entities,
                 ReadySlotsMask = readySlotsMask,
                 Events = events,
                 HitboxVisuals = hitboxVisuals
@@ -203,24 +203,24 @@ namespace Code.OfficeGame.BattleMode.Timeline
                     // stored in the track's frames.
                     _workingSlots[i] = ((i == overrideSlot && overrideAction.HasValue) ? overrideAction.Value.Clone() : frame.Entities[i].ActionSlot.Clone());
                 }
-                for (int j = 0; j < _entities.Length; j++)
+                for (int i = 0; i < _entities.Length; i++)
                 {
-                    _entities[j].EntityPreviewVisuals?.ClearAllGhosts();
+                    _entities[i].EntityPreviewVisuals?.ClearAllGhosts();
                 }
                 if (recordGhosts)
                 {
-                    for (int k = 0; k < _entities.Length; k++)
+                    for (int i = 0; i < _entities.Length; i++)
                     {
-                        _entities[k].EntityPreviewVisuals?.BakeGhostAtStage(0, startFrame, isCompletingActor: false);
+                        _entities[i].EntityPreviewVisuals?.BakeGhostAtStage(0, startFrame, isCompletingActor: false);
                     }
                 }
                 int currentStage = 0;
-                int num = 0;
+                int bakedFrames = 0;
                 // Stops when no living entity has an unfinished action, or at the 360-frame cap.
-                while (HasAnyActiveAction() && num < 360)
+                while (HasAnyActiveAction() && bakedFrames < MaxBakeFramesPerStep)
                 {
-                    num++;
-                    CurrentSimFrame = startFrame + num;
+                    bakedFrames++;
+                    CurrentSimFrame = startFrame + bakedFrames;
                     BattleFrameSnapshot snapshot = StepSingleFrame(CurrentSimFrame, ref currentStage, recordGhosts);
                     track.AppendFrame(snapshot);
                 }
@@ -243,8 +243,8 @@ namespace Code.OfficeGame.BattleMode.Timeline
             {
                 if (!_entities[i].EntityHealth.IsDead)
                 {
-                    EntityActionSlotSnapshot entityActionSlotSnapshot = _workingSlots[i];
-                    if (entityActionSlotSnapshot.ActionType != BattleActionType.None && entityActionSlotSnapshot.ActionData != null && !entityActionSlotSnapshot.ActionData.Finished)
+                    EntityActionSlotSnapshot slot = _workingSlots[i];
+                    if (slot.ActionType != BattleActionType.None && slot.ActionData != null && !slot.ActionData.Finished)
                     {
                         return true;
                     }
@@ -265,96 +265,96 @@ namespace Code.OfficeGame.BattleMode.Timeline
             _frameHitboxes.Clear();
             for (int i = 0; i < _entities.Length; i++)
             {
-                EntityProperties entityProperties = _entities[i];
-                if (entityProperties.EntityHealth.IsDead)
+                EntityProperties entity = _entities[i];
+                if (entity.EntityHealth.IsDead)
                 {
                     continue;
                 }
-                EntityActionSlotSnapshot entityActionSlotSnapshot = _workingSlots[i];
-                if (entityActionSlotSnapshot.ActionType != BattleActionType.None)
+                EntityActionSlotSnapshot slot = _workingSlots[i];
+                if (slot.ActionType != BattleActionType.None)
                 {
-                    _actions[entityActionSlotSnapshot.ActionType].Tick(0.0166666675f, entityProperties, entityActionSlotSnapshot.DecisionResult, entityActionSlotSnapshot.ActionData);
+                    _actions[slot.ActionType].Tick(FixedTickDelta, entity, slot.DecisionResult, slot.ActionData);
                 }
             }
-            KinematicCharacterSystem.Simulate(0.0166666675f, KinematicCharacterSystem.CharacterMotors, KinematicCharacterSystem.PhysicsMovers);
-            for (int j = 0; j < _entities.Length; j++)
+            KinematicCharacterSystem.Simulate(FixedTickDelta, KinematicCharacterSystem.CharacterMotors, KinematicCharacterSystem.PhysicsMovers);
+            for (int i = 0; i < _entities.Length; i++)
             {
-                EntityProperties entityProperties2 = _entities[j];
-                UpdateAnimatorLocomotionParams(entityProperties2);
-                if (entityProperties2.animator == null)
+                EntityProperties entity = _entities[i];
+                UpdateAnimatorLocomotionParams(entity);
+                if (entity.animator == null)
                 {
                     continue;
                 }
                 // Animators are stepped by hand at the fixed delta so baked poses do not depend on
                 // the frame rate.
-                entityProperties2.animator.Update(0.0166666675f);
-                if (entityProperties2.animator.applyRootMotion)
+                entity.animator.Update(FixedTickDelta);
+                if (entity.animator.applyRootMotion)
                 {
-                    entityProperties2.SyncRootMotionToMotor(true);
+                    entity.SyncRootMotionToMotor(true);
                 }
             }
-            Physics.Simulate(0.0166666675f);
+            Physics.Simulate(FixedTickDelta);
             Physics.SyncTransforms();
-            for (int k = 0; k < _entities.Length; k++)
+            for (int i = 0; i < _entities.Length; i++)
             {
-                EntityProperties entityProperties3 = _entities[k];
-                if (entityProperties3.EntityHealth.IsDead)
+                EntityProperties entity = _entities[i];
+                if (entity.EntityHealth.IsDead)
                 {
                     continue;
                 }
-                EntityActionSlotSnapshot entityActionSlotSnapshot2 = _workingSlots[k];
-                if (entityActionSlotSnapshot2.ActionType != BattleActionType.None)
+                EntityActionSlotSnapshot slot = _workingSlots[i];
+                if (slot.ActionType != BattleActionType.None)
                 {
-                    _actions[entityActionSlotSnapshot2.ActionType].PostPhysicsTick(entityProperties3, entityActionSlotSnapshot2.DecisionResult, entityActionSlotSnapshot2.ActionData);
+                    _actions[slot.ActionType].PostPhysicsTick(entity, slot.DecisionResult, slot.ActionData);
                 }
             }
             ResolvePendingAttacks(frame, currentStage);
-            ulong num = 0uL;
-            for (int l = 0; l < _entities.Length; l++)
+            ulong finishedMask = 0uL;
+            for (int i = 0; i < _entities.Length; i++)
             {
-                EntityProperties entityProperties4 = _entities[l];
-                if (entityProperties4.EntityHealth.IsDead)
+                EntityProperties entity = _entities[i];
+                if (entity.EntityHealth.IsDead)
                 {
                     continue;
                 }
-                EntityActionSlotSnapshot entityActionSlotSnapshot3 = _workingSlots[l];
-                if (entityActionSlotSnapshot3.ActionType != BattleActionType.None && entityActionSlotSnapshot3.ActionData.Finished)
+                EntityActionSlotSnapshot slot = _workingSlots[i];
+                if (slot.ActionType != BattleActionType.None && slot.ActionData.Finished)
                 {
-                    BattleActionType actionType = entityActionSlotSnapshot3.ActionType;
-                    _actions[actionType].Finish(entityProperties4, entityActionSlotSnapshot3.ActionData, entityActionSlotSnapshot3.DecisionResult);
-                    _workingSlots[l] = EntityActionSlotSnapshot.CreateNone(frame, actionType);
+                    BattleActionType actionType = slot.ActionType;
+                    _actions[actionType].Finish(entity, slot.ActionData, slot.DecisionResult);
+                    _workingSlots[i] = EntityActionSlotSnapshot.CreateNone(frame, actionType);
                     // One bit per slot, so an entity index of 64 or more would shift past the
                     // 64-bit mask.
-                    num |= 1uL << l;
+                    finishedMask |= 1uL << i;
                 }
             }
-            if (num != 0L)
+            if (finishedMask != 0uL)
             {
                 // The stage rises once per tick in which any action finished, however many
                 // finished together.
                 currentStage++;
-                for (int m = 0; m < _entities.Length; m++)
+                for (int i = 0; i < _entities.Length; i++)
                 {
-                    bool flag = (num & (1uL << m)) != 0;
-                    if (flag)
+                    bool finished = (finishedMask & (1uL << i)) != 0;
+                    if (finished)
                     {
-                        _frameEvents.Add(new TimelineEvent(frame, m, _entities[m].GetEntityId(), TimelineEventType.ActionCompleted, currentStage, _entities[m].KinematicCharacterMotor.TransientPosition));
+                        _frameEvents.Add(new TimelineEvent(frame, i, _entities[i].GetEntityId(), TimelineEventType.ActionCompleted, currentStage, _entities[i].KinematicCharacterMotor.TransientPosition));
                     }
                     // Ghosts are recorded only for stages 1 to 4. Every entity gets one, and the
                     // flag marks which of them finished on this tick.
-                    if (recordGhosts && currentStage < 5)
+                    if (recordGhosts && currentStage < EntityPreviewVisuals.MaxGhostStages)
                     {
-                        _entities[m].EntityPreviewVisuals?.BakeGhostAtStage(currentStage, frame, flag);
+                        _entities[i].EntityPreviewVisuals?.BakeGhostAtStage(currentStage, frame, finished);
                     }
                 }
             }
             // Empty lists share the empty array instead of allocating one per frame.
-            return CaptureCurrentFrame(frame, currentStage, _workingSlots, num, (_frameEvents.Count > 0) ? _frameEvents.ToArray() : System.Array.Empty<TimelineEvent>(), (_frameHitboxes.Count > 0) ? _frameHitboxes.ToArray() : System.Array.Empty<FrameHitboxVisual>());
+            return CaptureCurrentFrame(frame, currentStage, _workingSlots, finishedMask, (_frameEvents.Count > 0) ? _frameEvents.ToArray() : System.Array.Empty<TimelineEvent>(), (_frameHitboxes.Count > 0) ? _frameHitboxes.ToArray() : System.Array.Empty<FrameHitboxVisual>());
         }
 
         private static void UpdateAnimatorLocomotionParams(EntityProperties entity)
         {
-            if (!(entity.animator == null) && !(entity.KinematicCharacterMotor == null))
+            if (entity.animator != null && entity.KinematicCharacterMotor != null)
             {
                 Vector3 velocity = entity.KinematicCharacterMotor.Velocity;
                 Transform transform = entity.KinematicCharacterMotor.Transform;
@@ -371,19 +371,19 @@ namespace Code.OfficeGame.BattleMode.Timeline
             }
             for (int i = 0; i < _pendingAttacks.Count; i++)
             {
-                EntityAttackedData entityAttackedData = _pendingAttacks[i];
-                int slotIndex = GetSlotIndex(entityAttackedData.DefenderId);
-                if (slotIndex < 0)
+                EntityAttackedData attack = _pendingAttacks[i];
+                int defenderSlot = GetSlotIndex(attack.DefenderId);
+                if (defenderSlot < 0)
                 {
                     continue;
                 }
-                EntityProperties attacker = entityAttackedData.Attacker;
-                EntityProperties entityProperties = entityAttackedData.Defender;
-                if (entityProperties.EntityHealth.IsDead)
+                EntityProperties attacker = attack.Attacker;
+                EntityProperties defender = attack.Defender;
+                if (defender.EntityHealth.IsDead)
                 {
                     continue;
                 }
-                int damage = entityAttackedData.Damage;
+                int damage = attack.Damage;
                 // Attacker effects are applied before defender effects, in list order, so their
                 // order changes the final damage.
                 foreach (Effect effect in attacker.Effects)
@@ -393,40 +393,40 @@ namespace Code.OfficeGame.BattleMode.Timeline
                         attackEffect.Apply(ref damage);
                     }
                 }
-                foreach (Effect effect2 in entityProperties.Effects)
+                foreach (Effect effect in defender.Effects)
                 {
-                    if (effect2 is DefenseEffect defenseEffect)
+                    if (effect is DefenseEffect defenseEffect)
                     {
                         defenseEffect.Apply(ref damage);
                     }
                 }
-                entityProperties.EntityHealth.GetDamage(damage, entityAttackedData.HitBoxPartType);
-                _frameEvents.Add(new TimelineEvent(frame, slotIndex, entityAttackedData.DefenderId, TimelineEventType.HitLanded, currentStage, entityAttackedData.HitWorldPosition, entityAttackedData.HitBoxPartType, damage));
-                EntityActionSlotSnapshot entityActionSlotSnapshot = _workingSlots[slotIndex];
-                if (entityActionSlotSnapshot.ActionType != BattleActionType.None)
+                defender.EntityHealth.GetDamage(damage, attack.HitBoxPartType);
+                _frameEvents.Add(new TimelineEvent(frame, defenderSlot, attack.DefenderId, TimelineEventType.HitLanded, currentStage, attack.HitWorldPosition, attack.HitBoxPartType, damage));
+                EntityActionSlotSnapshot slot = _workingSlots[defenderSlot];
+                if (slot.ActionType != BattleActionType.None)
                 {
                     // Any hit ends the defender's current action, whether or not the hit kills.
-                    _actions[entityActionSlotSnapshot.ActionType].Finish(entityProperties, entityActionSlotSnapshot.ActionData, entityActionSlotSnapshot.DecisionResult);
+                    _actions[slot.ActionType].Finish(defender, slot.ActionData, slot.DecisionResult);
                 }
-                if (entityProperties.EntityHealth.IsDead)
+                if (defender.EntityHealth.IsDead)
                 {
-                    _workingSlots[slotIndex] = EntityActionSlotSnapshot.CreateNone(frame, entityActionSlotSnapshot.LastCompletedActionType);
-                    _frameEvents.Add(new TimelineEvent(frame, slotIndex, entityAttackedData.DefenderId, TimelineEventType.EntityDied, currentStage, entityProperties.KinematicCharacterMotor.TransientPosition));
+                    _workingSlots[defenderSlot] = EntityActionSlotSnapshot.CreateNone(frame, slot.LastCompletedActionType);
+                    _frameEvents.Add(new TimelineEvent(frame, defenderSlot, attack.DefenderId, TimelineEventType.EntityDied, currentStage, defender.KinematicCharacterMotor.TransientPosition));
                 }
                 else
                 {
                     // A defender that survives is put into the attack's forced action, such as a
                     // stagger, starting this frame.
-                    _workingSlots[slotIndex] = new EntityActionSlotSnapshot
+                    _workingSlots[defenderSlot] = new EntityActionSlotSnapshot
                     {
-                        ActionType = entityAttackedData.ForcedDecisionResult.ActionType,
-                        DecisionResult = entityAttackedData.ForcedDecisionResult,
-                        ActionData = entityAttackedData.ForcedActionData,
-                        LastCompletedActionType = entityActionSlotSnapshot.LastCompletedActionType,
+                        ActionType = attack.ForcedDecisionResult.ActionType,
+                        DecisionResult = attack.ForcedDecisionResult,
+                        ActionData = attack.ForcedActionData,
+                        LastCompletedActionType = slot.LastCompletedActionType,
                         ActionStartFrame = frame,
-                        EstimatedEndFrame = frame + entityAttackedData.ForcedActionData.TotalFrames
+                        EstimatedEndFrame = frame + attack.ForcedActionData.TotalFrames
                     };
-                    _frameEvents.Add(new TimelineEvent(frame, slotIndex, entityAttackedData.DefenderId, TimelineEventType.Staggered, currentStage, entityProperties.KinematicCharacterMotor.TransientPosition));
+                    _frameEvents.Add(new TimelineEvent(frame, defenderSlot, attack.DefenderId, TimelineEventType.Staggered, currentStage, defender.KinematicCharacterMotor.TransientPosition));
                 }
             }
             _pendingAttacks.Clear();

@@ -1,6 +1,7 @@
 using System.Linq;
 using Code.Game.Gameplay.Player;
 using Code.OfficeGame.BattleMode.Actions.Deciders;
+using Code.OfficeGame.BattleMode.Timeline;
 using UnityEngine;
 using UnityEngine.AI;
 
@@ -54,8 +55,8 @@ namespace Code.OfficeGame.BattleMode.Actions
                 {
                     // Degrees per 60 Hz frame: 720 * 1/60 = 12, so a 90 degree turn takes
                     // ceil(90/12) = 8 frames, with at least 2.
-                    const float faderate = 0.016666668f * TurnSpeedDegPerSec;
-                    data.TotalFrames = Mathf.Max(2, Mathf.CeilToInt(rotAngle / faderate));
+                    const float degreesPerFrame = BattleSimulator.FixedTickDelta * TurnSpeedDegPerSec;
+                    data.TotalFrames = Mathf.Max(2, Mathf.CeilToInt(rotAngle / degreesPerFrame));
                 }
 
                 return data;
@@ -237,7 +238,7 @@ namespace Code.OfficeGame.BattleMode.Actions
             toEnd.y       = 0f;
 
             var technicallyReachedEnd = data.CurrentCornerIndex >= data.Corners.Length
-                || toEnd.sqrMagnitude <= 0.15f * 0.15f;
+                || toEnd.sqrMagnitude <= StoppingDistance * StoppingDistance;
             // Safety stop: 90 frames past the planned count ends the move even if the end is never
             // reached, e.g. when the character is blocked.
             var timeoutReached = data.CurrentFrame > data.TotalFrames + StuckExtraFrames;
@@ -272,7 +273,7 @@ namespace Code.OfficeGame.BattleMode.Actions
                 var toNext = data.Corners[data.CurrentCornerIndex] - pos;
                 toNext.y = 0f;
 
-                if (toNext.sqrMagnitude <= 0.15f * 0.15f)
+                if (toNext.sqrMagnitude <= StoppingDistance * StoppingDistance)
                     data.CurrentCornerIndex++;
                 else
                     break;
@@ -308,8 +309,7 @@ namespace Code.OfficeGame.BattleMode.Actions
             }
 
             var distanceToStop = Mathf.Max(0f, totalDistance - StoppingDistance);
-            const float fixedDt = 0.016666668f;
-            var movePerFixedFrame = movementController.MaxStableMoveSpeed * fixedDt;
+            var movePerFixedFrame = movementController.MaxStableMoveSpeed * BattleSimulator.FixedTickDelta;
 
             return movePerFixedFrame <= 0.0001f
                 ? 0

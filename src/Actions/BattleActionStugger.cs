@@ -1,6 +1,7 @@
 using Code.Game.Entities;
 using Code.Infrastructure.Utils;
 using Code.OfficeGame.BattleMode.Actions.Deciders;
+using Code.OfficeGame.BattleMode.Timeline;
 using System.Linq;
 using UnityEngine;
 
@@ -16,11 +17,11 @@ namespace Code.OfficeGame.BattleMode.Actions
         private int EntryStateHash => Animator.StringToHash("WalkBlend");
         private int StuggerStateHash  => Animator.StringToHash("Stugger");
 
-        public BattleActionStugger(MultipleConfig<BattleActionParameters> actionData)
+        public BattleActionStugger(MultipleConfig<BattleActionParameters> actionParameters)
         {
             // Needs exactly one matching config: if there is none, the field is null and mounting
             // throws; duplicates throw here.
-            _actionParameters = actionData.Configs.SingleOrDefault(x => x.ActionType == ActionType);
+            _actionParameters = actionParameters.Configs.SingleOrDefault(x => x.ActionType == ActionType);
         }
         
         public override BattleActionType ActionType => BattleActionType.Stugger;
@@ -28,14 +29,12 @@ namespace Code.OfficeGame.BattleMode.Actions
 
         public override BattleActionData MountAndGetFrames(EntityProperties entity, BattleActionDecisionResult result)
         {
-            var battleData = new StuggerActionData
+            return new StuggerActionData
             {
                 TotalFrames = _actionParameters.TotalFrames,
                 TransitionFrames = _actionParameters.TransitionFrames,
                 Finished = false
             };
-            
-            return battleData;
         }
 
         public override void Finish(EntityProperties entity, BattleActionData actionData,
@@ -67,7 +66,7 @@ namespace Code.OfficeGame.BattleMode.Actions
                     stuggerActionData.TransitionFrames  = _actionParameters.TransitionFrames;
                 
                 // Transition frames turn into seconds at 60 Hz: 10 frames is about 0.167 s.
-                var transitionDurationSeconds = stuggerActionData.TransitionFrames * 0.016666668f;
+                var transitionDurationSeconds = stuggerActionData.TransitionFrames * BattleSimulator.FixedTickDelta;
                 // Root motion is synced into the motor before it is turned off, so the body does
                 // not jump when the animation stops driving it.
                 entity.SyncRootMotionToMotor();

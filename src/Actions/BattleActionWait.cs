@@ -14,8 +14,8 @@ namespace Code.OfficeGame.BattleMode.Actions
         public override void Tick(float tickDelta, EntityProperties entity,
             BattleActionDecisionResult battleActionDecisionResult, BattleActionData battleActionData)
         {
-            var battleActionData1 = battleActionData as WaitBattleActionData;
-            if (battleActionData1 is null)
+            var waitData = battleActionData as WaitBattleActionData;
+            if (waitData is null)
             {
                 battleActionData.Finished = true;
                 return;
@@ -23,9 +23,9 @@ namespace Code.OfficeGame.BattleMode.Actions
             
             // The animation is set up only on the first tick, so the data object marks that this
             // has been done.
-            if (!battleActionData1.StartedWaiting)
+            if (!waitData.StartedWaiting)
             {
-                battleActionData1.StartedWaiting = true;
+                waitData.StartedWaiting = true;
                 var animator = entity.animator;
 
                 float transitionDurationSeconds = 0.5f;
@@ -37,9 +37,9 @@ namespace Code.OfficeGame.BattleMode.Actions
 
             // The count starts at 120 and the action finishes on the tick it reaches zero, so it
             // lasts 120 ticks.
-            battleActionData1.WaitFrames--;
+            waitData.WaitFrames--;
 
-            if (battleActionData1.WaitFrames <= 0)
+            if (waitData.WaitFrames <= 0)
             {
                 battleActionData.Finished = true;
             }
@@ -51,12 +51,10 @@ namespace Code.OfficeGame.BattleMode.Actions
 
         public override BattleActionData MountAndGetFrames(EntityProperties entity, BattleActionDecisionResult result)
         {
-            var battleData = new WaitBattleActionData
+            return new WaitBattleActionData
             {
                 WaitFrames = 120,
             };
-            
-            return battleData;
         }
 
         public override void Finish(EntityProperties entity, BattleActionData actionData, BattleActionDecisionResult result)

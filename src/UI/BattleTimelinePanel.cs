@@ -167,7 +167,7 @@ namespace Code.OfficeGame.BattleMode.UI
             _spawnedMarkers.Clear();
             // Divisor kept at 1 or more so frame 0 of an empty track maps to 0 instead of dividing
             // by zero.
-            float num = Mathf.Max(1, track.LastFrame);
+            float frameSpan = Mathf.Max(1, track.LastFrame);
             // Run before the prefab check so the commit line still tracks the new length when
             // markers cannot be spawned.
             UpdateCommitLine(committedFrame, track.LastFrame);
@@ -196,12 +196,11 @@ namespace Code.OfficeGame.BattleMode.UI
                         color = null;
                         break;
                 }
-                Color? colorRaw = color;
-                if (colorRaw.HasValue)
+                if (color.HasValue)
                 {
                     Image image = UnityEngine.Object.Instantiate(markerStripePrefab, markersContainer);
-                    image.color = colorRaw.Value;
-                    PlaceNormalizedX((RectTransform)image.transform, (float)ev.Frame / num);
+                    image.color = color.Value;
+                    PlaceNormalizedX((RectTransform)image.transform, ev.Frame / frameSpan);
                     _spawnedMarkers.Add(image);
                 }
                 j++;
@@ -219,15 +218,15 @@ namespace Code.OfficeGame.BattleMode.UI
                 // Fallback when no colours are assigned in the inspector.
                 return Color.yellow;
             }
-            int num = Mathf.Clamp(stage - 1, 0, stageInterruptionColors.Length - 1);
-            return stageInterruptionColors[num];
+            int index = Mathf.Clamp(stage - 1, 0, stageInterruptionColors.Length - 1);
+            return stageInterruptionColors[index];
         }
 
         private void UpdateCommitLine(int committedFrame, int maxFrame)
         {
-            if (!(commitMarkerLine == null))
+            if (commitMarkerLine != null)
             {
-                PlaceNormalizedX(commitMarkerLine, (float)committedFrame / (float)Mathf.Max(1, maxFrame));
+                PlaceNormalizedX(commitMarkerLine, (float)committedFrame / Mathf.Max(1, maxFrame));
             }
         }
 
@@ -254,16 +253,16 @@ namespace Code.OfficeGame.BattleMode.UI
 
         public override async UniTask Open(System.Threading.CancellationToken cts = default(System.Threading.CancellationToken))
         {
-            base.gameObject.SetActive(true);
+            gameObject.SetActive(true);
             if (_motionHandle.IsActive())
             {
                 _motionHandle.Cancel();
             }
             // Starts one panel height below its resting position and slides up to anchored Y 0, on
             // unscaled time so a paused game still animates.
-            float startY = 0f - ((RectTransform)base.transform).rect.height;
-            _motionHandle = LMotion.Create(startY, 0f, duration).WithEase(Ease.OutCubic).WithScheduler(MotionScheduler.UpdateIgnoreTimeScale).BindToAnchoredPositionY((RectTransform)base.transform);
-            await ((MotionHandle)_motionHandle).ToUniTask(cts);
+            float startY = -((RectTransform)transform).rect.height;
+            _motionHandle = LMotion.Create(startY, 0f, duration).WithEase(Ease.OutCubic).WithScheduler(MotionScheduler.UpdateIgnoreTimeScale).BindToAnchoredPositionY((RectTransform)transform);
+            await _motionHandle.ToUniTask(cts);
         }
 
         public override async UniTask Close(System.Threading.CancellationToken cts = default(System.Threading.CancellationToken))
@@ -273,10 +272,10 @@ namespace Code.OfficeGame.BattleMode.UI
             {
                 _motionHandle.Cancel();
             }
-            float targetY = ((RectTransform)base.transform).rect.height;
-            _motionHandle = LMotion.Create(0f, targetY, duration).WithEase(Ease.InBack).WithScheduler(MotionScheduler.UpdateIgnoreTimeScale).BindToAnchoredPositionY((RectTransform)base.transform);
-            await ((MotionHandle)_motionHandle).ToUniTask(cts);
-            base.gameObject.SetActive(false);
+            float targetY = ((RectTransform)transform).rect.height;
+            _motionHandle = LMotion.Create(0f, targetY, duration).WithEase(Ease.InBack).WithScheduler(MotionScheduler.UpdateIgnoreTimeScale).BindToAnchoredPositionY((RectTransform)transform);
+            await _motionHandle.ToUniTask(cts);
+            gameObject.SetActive(false);
         }
     }
 }

@@ -1,4 +1,3 @@
-using Code.OfficeGame.BattleMode.Actions;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
